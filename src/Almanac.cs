@@ -113,7 +113,7 @@ namespace OdinsAlmanac
       // The same position checks the game makes when it picks the weather.
       Vector3 pos     = cam.transform.position;
       bool    ashlands= WorldGenerator.IsAshlands(pos.x, pos.z);
-      bool    deepnorth = WorldGenerator.IsDeepnorth(pos.x, pos.y);
+      bool    deepnorth = WorldGenerator.IsDeepnorth(pos.x, pos.z);
 
       // Integer division gives the index of the weather period we're in. For example, with now =
       // 12345 s and duration = 666 s, the current period is 18, which began at 11988 s.

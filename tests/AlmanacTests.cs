@@ -69,4 +69,17 @@ public class AlmanacTests
     UnityEngine.Object.Destroy(plugin);
     Assert.Null(Panel);
   }
+
+  [Fact]
+  public void OverrideEntriesApplyFarNorthAndFarSouth()
+  {
+    Load();
+    foreach ((float z, string weather) in new[] { (9000f, "Twilight_Snow"), (-9000f, "Ashlands_storm") })
+    {
+      GameScene.PlacePlayer(GameScene.Biome("Ocean"), 100f, z);
+      ForecastResult f = Forecast.Compute();
+      Assert.Equal(weather, f.Current.Env.m_name);
+      Assert.All(f.Upcoming, s => Assert.Equal(weather, s.Env.m_name));
+    }
+  }
 }
