@@ -478,9 +478,9 @@ namespace OdinsAlmanac
       {
         _nextRefresh = Time.time + RefreshInterval;
         ForecastResult f = Forecast.Compute();
-        // A null forecast hides the panel, but it stays logically open and is tried again at the
-        // next refresh.
-        if (f == null) { Hide(); return; }
+        // A null forecast hides the panel, but it stays logically open and is tried again next
+        // frame, so nothing shows in between.
+        if (f == null) { Hide(); _nextRefresh = 0f; return; }
 
         _topic.text = ForecastText.Title(f);
         _text.text  = ForecastText.Body(f);

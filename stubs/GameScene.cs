@@ -41,6 +41,7 @@ public static class GameScene
 
     var tooltip = new GameObject("InventoryTooltip", typeof(RectTransform));
     Transform panel = Child(tooltip.transform, "Bkg", typeof(Graphic));
+    panel.localPosition = new Vector3(0f, -80f, 0f);   // the panel sits below the tooltip's own point
     Child(panel, "Topic", typeof(TMP_Text));
     Child(panel, "Text", typeof(TMP_Text));
     grid.m_elementPrefab = new GameObject("InventoryElement", typeof(RectTransform), typeof(UITooltip));
