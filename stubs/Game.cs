@@ -213,7 +213,7 @@ public static class ZInput
   public static void Hold(KeyCode key) => Held.Add(key);
 
   public static bool GetKeyDown(KeyCode key, bool logWarning) => Pressed.TryGetValue(key, out int frame) && frame == Time.frameCount;
-  public static bool GetKey(KeyCode key, bool logWarning) => Held.Contains(key) || GetKeyDown(key, logWarning);
+  public static bool GetKey(KeyCode key, bool logWarning) => Held.Contains(key);
 
   internal static void Reset()
   {

@@ -47,7 +47,6 @@ namespace UnityEngine
   // A splitmix64 generator: its whole state is one number, so it can be saved and put back.
   public static class Random
   {
-    [Serializable]
     public struct State { internal ulong Seed; }
 
     private static ulong _seed;
