@@ -113,13 +113,13 @@ namespace OdinsAlmanac
       // The same position checks the game makes when it picks the weather.
       Vector3 pos     = cam.transform.position;
       bool    ashlands= WorldGenerator.IsAshlands(pos.x, pos.z);
-      bool    deepnorth = WorldGenerator.IsDeepnorth(pos.x, pos.z);
+      bool    deepNorth = WorldGenerator.IsDeepnorth(pos.x, pos.z);
 
       // Integer division gives the index of the weather period we're in. For example, with now =
       // 12345 s and duration = 666 s, the current period is 18, which began at 11988 s.
       long current = (long)now / duration;
 
-      EnvSetup setup = Pick(env, current, ashlands, deepnorth);
+      EnvSetup setup = Pick(env, current, ashlands, deepNorth);
       if (setup == null) return null;
 
       f.Current = MakeSpell(env, setup, now, now);
@@ -130,7 +130,7 @@ namespace OdinsAlmanac
       // most 200 draws per refresh.
       for (long p = current + 1; p <= current + MaxPeriods; p++)
       {
-        EnvSetup next = Pick(env, p, ashlands, deepnorth);
+        EnvSetup next = Pick(env, p, ashlands, deepNorth);
         // A period that draws the same weather as the spell before it only lengthens that spell. A
         // null draw is skipped the same way.
         if (next == null || next.m_name == s.Env.m_name) continue;
@@ -160,7 +160,7 @@ namespace OdinsAlmanac
     {
       // Random.state is saved and restored in finally, so running draws ahead leaves the game's
       // own random sequence exactly where it was, even if the draw throws.
-      Random.State stream = Random.state;
+      Random.State saved = Random.state;
       try
       {
         // Seeding with the period number means the same period always gives the same draw, so the
@@ -179,7 +179,7 @@ namespace OdinsAlmanac
         }
         return setup;
       }
-      finally { Random.state = stream; }
+      finally { Random.state = saved; }
     }
 
     // Wind isn't picked with the weather: it's worked out from seeds keyed off the time.
@@ -193,7 +193,7 @@ namespace OdinsAlmanac
 
     private static void Wind(EnvMan env, EnvSetup setup, long timeSec, out float intensity, out float fromBearing)
     {
-      Random.State stream = Random.state;
+      Random.State saved = Random.state;
       float bearing    = 0f;   // radians, where the wind is going to
       float force      = 0.5f;
       try
@@ -216,7 +216,7 @@ namespace OdinsAlmanac
           force   += -0.5f / div + Random.value / div;
         }
       }
-      finally { Random.state = stream; }
+      finally { Random.state = saved; }
 
       intensity = Mathf.Clamp(Mathf.Lerp(setup.m_windMin, setup.m_windMax, force), 0.05f, 1f);
       // Adding 180° turns "going to" into "coming from". Repeat wraps the result into 0 to 360,
@@ -246,7 +246,7 @@ namespace OdinsAlmanac
   internal static class ForecastText
   {
     // Colours for values, the flavour line and notes.
-    private const string Value     = "orange";
+    private const string ValueColor = "orange";
     private const string FlavorColor = "#B9B3A8";
     private const string NoteColor = "#B0B0B0";
 
@@ -341,14 +341,14 @@ namespace OdinsAlmanac
 
     private static void AppendSpell(string label, Spell s, string arrivesIn)
     {
-      Sb.Append(label).Append(": <color=").Append(Value).Append('>').Append(Name(s.Env)).Append("</color>");
+      Sb.Append(label).Append(": <color=").Append(ValueColor).Append('>').Append(Name(s.Env)).Append("</color>");
       if (arrivesIn != null) Sb.Append(" in ").Append(arrivesIn);
       // The current spell never shows a length. A spell whose end wasn't found within the window
       // shows no length either.
       if (label != "Now" && !double.IsNaN(s.End)) Sb.Append(", for ").Append(Duration(s.End - s.Start));
       Sb.Append('\n');
       if (Plugin.ShowWind.Value && s.Env != null)
-        Sb.Append("  Wind: <color=").Append(Value).Append('>').Append(WindWord(s.WindIntensity)).Append(", from the ").Append(Compass(s.WindFrom)).Append("</color>\n");
+        Sb.Append("  Wind: <color=").Append(ValueColor).Append('>').Append(WindWord(s.WindIntensity)).Append(", from the ").Append(Compass(s.WindFrom)).Append("</color>\n");
     }
 
     internal static string Name(EnvSetup env)
@@ -531,8 +531,8 @@ namespace OdinsAlmanac
     // Fade in, hold, fade out - both ends as configured.
     private float Alpha()
     {
-      float fin  = Plugin.FadeInSeconds.Value;
-      float rise = fin > 0 ? Mathf.Clamp01((Time.time - _shownAt) / fin) : 1f;
+      float fadeIn = Plugin.FadeInSeconds.Value;
+      float rise = fadeIn > 0 ? Mathf.Clamp01((Time.time - _shownAt) / fadeIn) : 1f;
 
       float fall = _fadeOutLength > 0
         ? Mathf.Clamp01((Time.time - _fadeOutStart) / _fadeOutLength)
@@ -574,8 +574,8 @@ namespace OdinsAlmanac
       // The corners are taken after the first move, so the offset from the panel's centre to the
       // wanted point is measured where the panel actually sits.
       _panel.GetWorldCorners(_corners);
-      Vector2 pivot = (_corners[0] + _corners[2]) / 2f;
-      _tooltip.transform.position += (Vector3)(want - pivot);
+      Vector2 centre = (_corners[0] + _corners[2]) / 2f;
+      _tooltip.transform.position += (Vector3)(want - centre);
 
       // If it goes off-screen, nudge it so it stays inside
       Utils.ClampUIToScreen(_panel);
