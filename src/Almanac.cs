@@ -384,7 +384,7 @@ namespace OdinsAlmanac
       string[] pool = Remarks[kind];
 
       // Picked off the spell's start, so it holds steady while that spell is the one shown.
-      long bucket = (long)System.Math.Abs(lead.Start) / 60;
+      long bucket = (long)Math.Abs(lead.Start) / 60;
       return pool[(int)(bucket % pool.Length)];
     }
 
@@ -428,7 +428,7 @@ namespace OdinsAlmanac
     {
       // The modulo folds bearings from 337.5° up to 360° back to north. For example, 350/45 rounds
       // to 8, which becomes index 0.
-      return Points[Mathf.RoundToInt(bearing / 45f) % 8];
+      return Points[Mathf.RoundToInt(bearing / 45f) % Points.Length];
     }
   }
 
@@ -708,6 +708,6 @@ namespace OdinsAlmanac
 
   internal static class BuildInfo
   {
-    public const string Version = "0.1.4";
+    public const string Version = Plugin.Version;
   }
 }
