@@ -407,7 +407,7 @@ namespace OdinsAlmanac
     internal static string Duration(double seconds)
     {
       if (seconds < 60) return "under a minute";
-      // The seconds are rounded to whole minutes. For example, 5430 s gives 91 min, shown as "1 h
+      // The seconds are rounded to whole minutes. For example, 5460 s gives 91 min, shown as "1 h
       // 31 min", and 7190 s rounds to 120, shown as "2 h".
       int mins = Mathf.RoundToInt((float)(seconds / 60));
       if (mins < 60) return mins + " min";
@@ -492,7 +492,7 @@ namespace OdinsAlmanac
       {
         _tooltip.SetActive(true);
         // Placing it last among its siblings draws it above the rest of that canvas.
-        _tooltip.transform.SetAsLastSibling();   // drawn on top of its siblings
+        _tooltip.transform.SetAsLastSibling();
       }
 
       _group.alpha = Alpha();
@@ -518,7 +518,7 @@ namespace OdinsAlmanac
       _fadeOutStart = Time.time + Plugin.ShowSeconds.Value;
       _fadeOutLength = Plugin.FadeOutSeconds.Value;
       // Zero is always behind Time.time, so the next LateUpdate rebuilds the text at once.
-      _nextRefresh = 0f;   // refresh at once
+      _nextRefresh = 0f;
     }
 
     // An early close makes the almanac fade out in the fade-in's own length, instead of at the pace a natural fade-out gets.
